@@ -38,11 +38,10 @@ namespace NunchuckVJoy
 
         public void Start()
         {
-            // IsInspecting is never set true here, only after a disconnect. A Start call made
-            // while scanning therefore still calls the watcher's Start.
             if (!IsInspecting)
             {
                 _advertisementWatcher.Start();
+                IsInspecting = true;
                 // NOTE: Inspecting will begin the next time a bluetooth device is discovered.
             }
         }

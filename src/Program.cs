@@ -48,6 +48,8 @@ namespace NunchuckVJoy
         {
             // Initial count 0 makes Wait block, and the maximum of 1 allows a single release.
             _exitSignal = new SemaphoreSlim(0, 1);
+            // Ctrl+C releases the main thread instead of killing the process, so Stop runs.
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; _exitSignal.Release(); };
 
             Program application = new Program();
             if (!application.Start())
