@@ -175,12 +175,12 @@ namespace Windows.Devices.Bluetooth.Advertisement
 
         public void Start()
         {
-            Windows.Devices.Bluetooth.SimulatedRadio.Listen(this, true);
+            SimulatedRadio.Listen(this, true);
         }
 
         public void Stop()
         {
-            Windows.Devices.Bluetooth.SimulatedRadio.Listen(this, false);
+            SimulatedRadio.Listen(this, false);
         }
 
         internal void Raise(ulong address)

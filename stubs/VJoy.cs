@@ -120,17 +120,17 @@ namespace vJoyInterfaceWrap
 
         public bool SetBtn(bool value, uint rID, uint nBtn)
         {
-            return nBtn >= 1 && nBtn <= 2 && Write(rID, "button " + nBtn + " = " + value);
+            return nBtn >= 1 && nBtn <= GetVJDButtonNumber(rID) && Write(rID, "button " + nBtn + " = " + value);
         }
 
         public bool SetDiscPov(int value, uint rID, uint nPov)
         {
-            return nPov == 1 && Write(rID, "discrete POV " + nPov + " = " + value);
+            return nPov >= 1 && nPov <= GetVJDDiscPovNumber(rID) && Write(rID, "discrete POV " + nPov + " = " + value);
         }
 
         public bool SetContPov(int value, uint rID, uint nPov)
         {
-            return nPov == 1 && Write(rID, "continuous POV " + nPov + " = " + value);
+            return nPov >= 1 && nPov <= GetVJDContPovNumber(rID) && Write(rID, "continuous POV " + nPov + " = " + value);
         }
 
         /// <summary>
