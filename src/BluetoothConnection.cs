@@ -172,6 +172,8 @@ namespace NunchuckVJoy
                     device.Dispose();
                     services = null;
                 }
+                else if (device != null)
+                    device.Dispose();
 
                 lock (_addressesBeingInspected)
                 {

@@ -158,8 +158,10 @@ namespace NunchuckVJoy
 
         public void Stop()
         {
-            // Only drops the reference, and the device stays acquired. After this, Update writes
-            // nothing because of the null checks.
+            // Gives the device back to the driver and drops the reference. After this, Update
+            // writes nothing because of the null checks.
+            if (_vJoy != null)
+                _vJoy.RelinquishVJD(_vJoyId);
             _vJoy = null;
         }
     }

@@ -79,6 +79,14 @@ namespace vJoyInterfaceWrap
             return true;
         }
 
+        public void RelinquishVJD(uint rID)
+        {
+            lock (_owned)
+            {
+                _owned.Remove(rID);
+            }
+        }
+
         public bool ResetVJD(uint rID)
         {
             return Write(rID, "reset");
