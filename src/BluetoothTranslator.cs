@@ -1,5 +1,3 @@
-using NunchuckVJoy;
-
 namespace NunchuckVJoy
 {
     public class BluetoothTranslator
@@ -22,10 +20,10 @@ namespace NunchuckVJoy
                 (CRC8.Calculate(0xaa, buffer, 3) | 0x80) == buffer[3])
             {
                 // NOTE: Values are 0-127. 127 is treated as 128 so the top of the range reaches +1.0
-                float axisX = -1.0f + 2.0f * ((float)(buffer[0] + (buffer[0] == 127 ? 1 : 0)) / 128.0f); // 0 to 127  -> -1.0 to +1.0
+                float axisX = -1.0f + 2.0f * ((buffer[0] + (buffer[0] == 127 ? 1 : 0)) / 128.0f); // 0 to 127  -> -1.0 to +1.0
                 // Same mapping as X: 0 gives -1.0, 64 gives 0.0, and 127 is bumped to 128 so it
                 // gives exactly +1.0 instead of 0.984.
-                float axisY = -1.0f + 2.0f * ((float)(buffer[1] + (buffer[1] == 127 ? 1 : 0)) / 128.0f); // 0 to 127  -> -1.0 to +1.0
+                float axisY = -1.0f + 2.0f * ((buffer[1] + (buffer[1] == 127 ? 1 : 0)) / 128.0f); // 0 to 127  -> -1.0 to +1.0
                 bool button0 = (buffer[2] & 0x1) != 0;
                 bool button1 = (buffer[2] & 0x2) != 0;
 
