@@ -141,8 +141,8 @@ namespace NunchuckVJoy
                 float normalizedPositive = 0.5f * normalized + 0.5f;
                 // Example with max 32767: normalized 0.0 gives 16383 and +1.0 gives 32767. The
                 // clamp keeps out-of-range inputs within 0..max.
-                int intension = Math.Max(0, Math.Min((int)max, (int)(max * normalizedPositive)));
-                _vJoy.SetAxis(intension, _vJoyId, usage);
+                int axisValue = Math.Max(0, Math.Min((int)max, (int)(max * normalizedPositive)));
+                _vJoy.SetAxis(axisValue, _vJoyId, usage);
             }
         }
 
